@@ -457,7 +457,7 @@ public partial class StudentProfilePage : ContentPage
                 }
 
                 // All captured documents go in one request, so they succeed or fail together.
-                var response = await client.PostAsync("https://school.example/api/StudentDocumentApi/UploadDocuments", content);
+                var response = await client.PostAsync($"{Session.ApiBaseUrl}/api/StudentDocumentApi/UploadDocuments", content);
                 
                 var responseContent = await response.Content.ReadAsStringAsync();
                 

@@ -1,0 +1,9 @@
+namespace UIMock;
+
+public partial class AppShell : Shell
+{
+    public AppShell()
+    {
+        InitializeComponent();
+    }
+}
