@@ -469,7 +469,7 @@ public partial class StudentProfilePage : ContentPage
                         // A success status is not enough: the JSON body must also have "success"
                         // set to true. A missing or null flag counts as failure.
                         var jsonResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(responseContent);
-                        if (jsonResponse?.success ?? false)
+                        if ((bool?)jsonResponse?.success ?? false)
                         {
                             // Clearing the pending documents and hiding the thumbnails means a
                             // later Save reports "No documents to upload" instead of sending the
