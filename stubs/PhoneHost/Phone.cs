@@ -2,7 +2,7 @@
 // and pages with do-nothing handlers, action sheets, a gallery read from disk and no camera.
 // Sign-in's part is setting Session. Tests drive the app through this class as well.
 using System.Collections.Concurrent;
-using System.Diagnostics;
+using System.Diagnostics.Tracing;
 using System.Reflection;
 using HarmonyLib;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,14 +13,14 @@ using UIMock.Models;
 
 namespace PhoneHost;
 
-public sealed class Phone : IDispatcher, IDispatcherProvider, IMediaPicker, IDisposable
+public sealed class Phone : IDispatcher, IDispatcherProvider, IMediaPicker
 {
     static int requests; // HTTP requests under way
+    static long lastWork = Environment.TickCount64; // when the UI thread or a request last finished something
     readonly BlockingCollection<Action> queue = new();
     readonly Thread thread;
     int pending; // work queued or running on the UI thread
     int operations; // async void handlers under way
-    long lastWork = Environment.TickCount64;
     Action<string> answer;
     Window window;
 
@@ -32,13 +32,7 @@ public sealed class Phone : IDispatcher, IDispatcherProvider, IMediaPicker, IDis
         // The portable Essentials cannot open a file; the phone reads it from disk.
         new Harmony("PhoneHost").Patch(AccessTools.Method(typeof(FileBase), "PlatformOpenReadAsync"),
             prefix: new HarmonyMethod(typeof(Phone), nameof(OpenFromDisk)));
-        ActivitySource.AddActivityListener(new ActivityListener
-        {
-            ShouldListenTo = source => source.Name == "System.Net.Http",
-            Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllData,
-            ActivityStarted = _ => Interlocked.Increment(ref requests),
-            ActivityStopped = _ => Interlocked.Decrement(ref requests),
-        });
+        _ = new RequestCounter();
     }
 
     public Phone()
@@ -141,8 +135,6 @@ public sealed class Phone : IDispatcher, IDispatcherProvider, IMediaPicker, IDis
         && (answer != null || operations == 0 && requests == 0)
         && Environment.TickCount64 - lastWork > 200, TimeSpan.FromSeconds(30));
 
-    public void Dispose() => queue.CompleteAdding();
-
     T Run<T>(Func<T> func)
     {
         var result = new TaskCompletionSource<T>();
@@ -226,6 +218,28 @@ public sealed class Phone : IDispatcher, IDispatcherProvider, IMediaPicker, IDis
         public override void OperationStarted() => Interlocked.Increment(ref phone.operations);
         public override void OperationCompleted() => Interlocked.Decrement(ref phone.operations);
         public override SynchronizationContext CreateCopy() => this;
+    }
+
+    // Counts the app's HTTP requests from HttpClient's own start and stop events, which it
+    // writes on the calling thread.
+    sealed class RequestCounter : EventListener
+    {
+        protected override void OnEventSourceCreated(EventSource source)
+        {
+            if (source.Name == "System.Net.Http")
+                EnableEvents(source, EventLevel.Informational);
+        }
+
+        protected override void OnEventWritten(EventWrittenEventArgs e)
+        {
+            if (e.EventName == "RequestStart")
+                Interlocked.Increment(ref requests);
+            else if (e.EventName == "RequestStop")
+            {
+                lastWork = Environment.TickCount64;
+                Interlocked.Decrement(ref requests);
+            }
+        }
     }
 
     // A handler that does nothing: its platform view is itself.

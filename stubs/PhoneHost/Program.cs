@@ -3,7 +3,7 @@
 // typing. Usage: PhoneHost <api base address> <registration>
 using PhoneHost;
 
-using var phone = new Phone();
+var phone = new Phone();
 phone.Start(args[0], args[1]);
 string shown = null;
 while (true)
