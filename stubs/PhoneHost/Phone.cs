@@ -131,7 +131,7 @@ public sealed class Phone : IDispatcher, IDispatcherProvider, IMediaPicker
     }
 
     // Waits until the UI thread is idle and the app waits on nothing but the person.
-    public void Settle() => SpinWait.SpinUntil(() => pending == 0
+    void Settle() => SpinWait.SpinUntil(() => pending == 0
         && (answer != null || operations == 0 && requests == 0)
         && Environment.TickCount64 - lastWork > 200, TimeSpan.FromSeconds(30));
 
