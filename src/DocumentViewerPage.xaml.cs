@@ -6,7 +6,6 @@ public partial class DocumentViewerPage : ContentPage
     public DocumentViewerPage(string url, string title)
     {
         InitializeComponent();
-        Title = title;
         lblTitle.Text = title;
         webView.Source = url;
     }
