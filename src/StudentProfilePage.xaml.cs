@@ -34,7 +34,7 @@ public partial class StudentProfilePage : ContentPage
             if (_currentProfile != null)
             {
                 // Set profile image with timestamp to prevent caching
-                if (!string.IsNullOrEmpty(_currentProfile.StuPic) && _currentProfile.StuPic.Length > 200)
+                if (!string.IsNullOrEmpty(_currentProfile.StuPic))
                 {
                     string imageUrl = _currentProfile.StuPic;
                     

@@ -197,5 +197,6 @@ public sealed class AppTests : IDisposable
 
         phone.Start(api, "REG1003");
         Assert.Contains("lblDOBDate: Not recorded", phone.Screen());
+        Assert.StartsWith($"{Profile("REG1003")["StuPic"]}?v=", ProfileImage());
     }
 }
