@@ -41,11 +41,11 @@ public partial class StudentProfilePage : ContentPage
                     // Add timestamp unless it's a data URI
                     if (!imageUrl.StartsWith("data:"))
                     {
-                        // Appending "?v=" plus the current tick count makes each load use a new
-                        // URL, so a replaced photo at the same address is fetched again. A data
-                        // URI must stay unchanged, because a query string would become part of its
-                        // payload.
-                        imageUrl = $"{imageUrl}?v={DateTime.Now.Ticks}";
+                        // Appending "v=" plus the current tick count to the query makes each load
+                        // use a new URL, so a replaced photo at the same address is fetched again.
+                        // A data URI must stay unchanged, because a query string would become part
+                        // of its payload.
+                        imageUrl = $"{imageUrl}{(imageUrl.Contains('?') ? '&' : '?')}v={DateTime.Now.Ticks}";
                     }
                     
                     profileImage.Source = imageUrl;
@@ -384,9 +384,11 @@ public partial class StudentProfilePage : ContentPage
         try
         {
             // Use stream-based approach for better reliability
-            var memoryStream = await photo.OpenReadAsync();
-            // The factory returns this same stream instance on every call.
-            thumbnailImage.Source = ImageSource.FromStream(() => memoryStream);
+            using var stream = await photo.OpenReadAsync();
+            var memoryStream = new MemoryStream();
+            await stream.CopyToAsync(memoryStream);
+            // The factory hands out a new stream over the photo's bytes on every call.
+            thumbnailImage.Source = ImageSource.FromStream(() => new MemoryStream(memoryStream.ToArray()));
             container.IsVisible = true;
         }
         catch (Exception ex)
@@ -405,7 +407,7 @@ public partial class StudentProfilePage : ContentPage
 
             using (var client = new HttpClient())
             {
-                var content = new MultipartFormDataContent();
+                using var content = new MultipartFormDataContent();
                 
                 // Add StudentId
                 if (!string.IsNullOrEmpty(Session.Registration))
